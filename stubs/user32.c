@@ -21,10 +21,13 @@ enum { WH_KEYBOARD_LL = 13, WH_MOUSE_LL = 14, MAX_HOOKS = 16, LLKHF_ALTDOWN = 0x
 
 static struct { int id; HOOKPROC proc; } hooks[MAX_HOOKS];
 static pthread_mutex_t hooks_lock = PTHREAD_MUTEX_INITIALIZER;
-static pthread_once_t record_once = PTHREAD_ONCE_INIT;
-static Display *control_display, *data_display;
+static pthread_mutex_t record_lock = PTHREAD_MUTEX_INITIALIZER;
+/* RECORD needs a connection to set it up and one that the reading thread alone uses; key
+   symbols are asked on a third, so that no connection is used from two threads. */
+static Display *control_display, *data_display, *keys_display;
 static XRecordContext context;
-static int record_ready;
+static pthread_t reader;
+static int reading;
 
 /* Calls every procedure of that hook type; the lock held makes UnhookWindowsHookEx wait for a
    call in progress, so no procedure is called after it returns. */
@@ -37,11 +40,10 @@ static void call_hooks(int id, uintptr_t message, void *info)
     pthread_mutex_unlock(&hooks_lock);
 }
 
-/* Windows' virtual-key code for letters and digits, which share their ASCII codes. Asked on the
-   control connection, since the data connection serves RECORD alone. */
+/* Windows' virtual-key code for letters and digits, which share their ASCII codes. */
 static uint32_t virtual_key(unsigned keycode)
 {
-    KeySym sym = XkbKeycodeToKeysym(control_display, keycode, 0, 0);
+    KeySym sym = XkbKeycodeToKeysym(keys_display, keycode, 0, 0);
     if (sym >= XK_a && sym <= XK_z) return (uint32_t)(sym - XK_a + 'A');
     if (sym >= XK_0 && sym <= XK_9) return (uint32_t)sym;
     return 0;
@@ -87,59 +89,88 @@ static void *read_events(void *unused)
     return NULL;
 }
 
-/* Opens the two connections RECORD needs, one to set it up and one that the thread reads. */
-static void start_recording(void)
+static void close_displays(void)
 {
-    Display *control = control_display = XOpenDisplay(NULL);
-    data_display = XOpenDisplay(NULL);
-    int major, minor;
-    if (!control || !data_display || !XRecordQueryVersion(control, &major, &minor))
-        return;
+    Display **displays[] = { &control_display, &data_display, &keys_display };
+    for (int i = 0; i < 3; i++)
+        if (*displays[i]) {
+            XCloseDisplay(*displays[i]);
+            *displays[i] = NULL;
+        }
+}
 
-    XRecordRange *range = XRecordAllocRange();
-    range->device_events.first = KeyPress;
-    range->device_events.last = ButtonRelease;
-    XRecordClientSpec clients = XRecordAllClients;
-    context = XRecordCreateContext(control, 0, &clients, 1, &range, 1);
-    XSync(control, False);
-    pthread_t thread;
-    record_ready = context && pthread_create(&thread, NULL, read_events, NULL) == 0;
+/* Starts the reading thread for the first hook; 0 when there is no X server with RECORD. */
+static int start_recording(void)
+{
+    int major, minor;
+    control_display = XOpenDisplay(NULL);
+    data_display = XOpenDisplay(NULL);
+    keys_display = XOpenDisplay(NULL);
+    if (control_display && data_display && keys_display && XRecordQueryVersion(control_display, &major, &minor)) {
+        XRecordRange *range = XRecordAllocRange();
+        range->device_events.first = KeyPress;
+        range->device_events.last = ButtonRelease;
+        XRecordClientSpec clients = XRecordAllClients;
+        context = XRecordCreateContext(control_display, 0, &clients, 1, &range, 1);
+        XFree(range);
+        XSync(control_display, False);
+        if (context && pthread_create(&reader, NULL, read_events, NULL) == 0)
+            return reading = 1;
+        if (context) XRecordFreeContext(control_display, context);
+    }
+    close_displays();
+    return 0;
+}
+
+/* Ends the reading thread once the last hook is gone, so that the runtime that called in from it
+   does not wait for it at exit. */
+static void stop_recording(void)
+{
+    XRecordDisableContext(control_display, context);
+    XSync(control_display, False);
+    pthread_join(reader, NULL);
+    XRecordFreeContext(control_display, context);
+    close_displays();
+    reading = 0;
 }
 
 void *SetWindowsHookEx(int idHook, HOOKPROC lpfn, void *hmod, uint32_t threadId)
 {
     (void)hmod;
     (void)threadId;
-    pthread_once(&record_once, start_recording);
-    if (!record_ready || !lpfn || (idHook != WH_MOUSE_LL && idHook != WH_KEYBOARD_LL)) {
-        errno = 1; /* ERROR_INVALID_FUNCTION: no X server with RECORD, or not a low-level hook */
-        return NULL;
-    }
-
     void *handle = NULL;
-    pthread_mutex_lock(&hooks_lock);
-    for (int i = 0; i < MAX_HOOKS && !handle; i++)
-        if (!hooks[i].proc) {
-            hooks[i].id = idHook;
-            hooks[i].proc = lpfn;
-            handle = (void *)(intptr_t)(i + 1);
-        }
-    pthread_mutex_unlock(&hooks_lock);
+    pthread_mutex_lock(&record_lock);
+    if (lpfn && (idHook == WH_MOUSE_LL || idHook == WH_KEYBOARD_LL) && (reading || start_recording())) {
+        pthread_mutex_lock(&hooks_lock);
+        for (int i = 0; i < MAX_HOOKS && !handle; i++)
+            if (!hooks[i].proc) {
+                hooks[i].id = idHook;
+                hooks[i].proc = lpfn;
+                handle = (void *)(intptr_t)(i + 1);
+            }
+        pthread_mutex_unlock(&hooks_lock);
+    }
+    pthread_mutex_unlock(&record_lock);
+    /* ERROR_INVALID_FUNCTION: no X server with RECORD, not a low-level hook, or no room */
     if (!handle) errno = 1;
     return handle;
 }
 
 int UnhookWindowsHookEx(void *hook)
 {
-    intptr_t i = (intptr_t)hook - 1;
-    if (i < 0 || i >= MAX_HOOKS) return 0;
+    intptr_t index = (intptr_t)hook - 1;
+    if (index < 0 || index >= MAX_HOOKS) return 0;
+    pthread_mutex_lock(&record_lock);
     pthread_mutex_lock(&hooks_lock);
-    int installed = hooks[i].proc != NULL;
-    hooks[i].proc = NULL;
+    int installed = hooks[index].proc != NULL, left = 0;
+    hooks[index].proc = NULL;
+    for (int i = 0; i < MAX_HOOKS; i++)
+        left += hooks[i].proc != NULL;
     pthread_mutex_unlock(&hooks_lock);
+    if (installed && !left) stop_recording();
+    pthread_mutex_unlock(&record_lock);
     return installed;
 }
-
 intptr_t CallNextHookEx(void *hook, int code, uintptr_t wParam, intptr_t lParam)
 {
     (void)hook;
