@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Media;
+using System.Text;
 
 namespace Vibe.MouseAndKeyboardSound;
 
@@ -67,19 +68,19 @@ public sealed class WavSoundEngine : IDisposable
 
     private static Sound Decode(string path, byte[] file)
     {
-        // ASCII reads one byte a character, so chunk ids are read exactly.
-        using var reader = new BinaryReader(new MemoryStream(file), System.Text.Encoding.ASCII);
-        if (file.Length < 12 || new string(reader.ReadChars(4)) != "RIFF" || reader.ReadUInt32() < 4 ||
-            new string(reader.ReadChars(4)) != "WAVE")
+        if (file.Length < 12 || Encoding.ASCII.GetString(file, 0, 4) != "RIFF" || Encoding.ASCII.GetString(file, 8, 4) != "WAVE")
             throw new InvalidDataException("Файл не является WAV-файлом (RIFF/WAVE).");
 
+        // ASCII reads one byte a character, so chunk ids are read exactly.
+        using var reader = new BinaryReader(new MemoryStream(file, 12, file.Length - 12), Encoding.ASCII);
         ushort format = 0, channels = 0, bits = 0;
         int sampleRate = 0;
         byte[]? data = null;
-        while (file.Length - reader.BaseStream.Position >= 8)
+        long length = reader.BaseStream.Length;
+        while (length - reader.BaseStream.Position >= 8)
         {
             string id = new string(reader.ReadChars(4));
-            long size = Math.Min(reader.ReadUInt32(), file.Length - reader.BaseStream.Position);
+            long size = Math.Min(reader.ReadUInt32(), length - reader.BaseStream.Position);
             long next = reader.BaseStream.Position + size + (size & 1);
             if (id == "fmt " && size >= 16)
             {
@@ -100,7 +101,7 @@ public sealed class WavSoundEngine : IDisposable
                 data = reader.ReadBytes((int)size);
             }
 
-            reader.BaseStream.Position = Math.Min(next, file.Length);
+            reader.BaseStream.Position = Math.Min(next, length);
         }
 
         bool pcm = format == FormatPcm && (bits == 8 || bits == 16 || bits == 24 || bits == 32);
@@ -127,7 +128,8 @@ public sealed class WavSoundEngine : IDisposable
                 (_, 32) => BitConverter.ToSingle(data!, at),
                 _ => BitConverter.ToDouble(data!, at)
             };
-            samples[i] = (short)Math.Round(Math.Max(-1.0, Math.Min(1.0, value)) * 32767);
+            // Scaled by 32768, so 16-bit samples come back as they were.
+            samples[i] = (short)Math.Max(-32768, Math.Min(32767, Math.Round(value * 32768)));
         }
 
         return new Sound(path, samples, channels, sampleRate);
@@ -143,7 +145,7 @@ public sealed class WavSoundEngine : IDisposable
         int silentSamples = sound.SampleRate * sound.Channels * 5 / 8;
         int dataBytes = (sound.Samples.Length + silentSamples) * 2;
         var wav = new MemoryStream(44 + dataBytes);
-        using (var writer = new BinaryWriter(wav, System.Text.Encoding.ASCII, leaveOpen: true))
+        using (var writer = new BinaryWriter(wav, Encoding.ASCII, leaveOpen: true))
         {
             writer.Write("RIFF".ToCharArray());
             writer.Write(36 + dataBytes);
