@@ -160,7 +160,7 @@ public sealed class WavSoundEngine : IDisposable
             writer.Write("data".ToCharArray());
             writer.Write(dataBytes);
             // Volume is read at every play, so a change holds from the next sound on.
-            int volume = Math.Max(0, Math.Min(100, Volume));
+            int volume = Volume;
             foreach (short sample in sound.Samples)
                 writer.Write((short)(sample * volume / 100));
             writer.Write(new byte[silentSamples * 2]);

@@ -11,6 +11,7 @@
 #include <X11/extensions/record.h>
 #include <errno.h>
 #include <pthread.h>
+#include <semaphore.h>
 #include <stdint.h>
 
 typedef intptr_t (*HOOKPROC)(int code, uintptr_t wParam, intptr_t lParam);
@@ -27,6 +28,7 @@ static pthread_mutex_t record_lock = PTHREAD_MUTEX_INITIALIZER;
 static Display *control_display, *data_display, *keys_display;
 static XRecordContext context;
 static pthread_t reader;
+static sem_t enabled;
 static int reading;
 
 /* Calls every procedure of that hook type; the lock held makes UnhookWindowsHookEx wait for a
@@ -52,6 +54,8 @@ static uint32_t virtual_key(unsigned keycode)
 static void on_record(XPointer closure, XRecordInterceptData *record)
 {
     (void)closure;
+    if (record->category == XRecordStartOfData)
+        sem_post(&enabled);
     if (record->category == XRecordFromServer) {
         const xEvent *event = (const xEvent *)record->data;
         int type = event->u.u.type & 0x7f, button = event->u.u.detail;
@@ -85,7 +89,8 @@ static void on_record(XPointer closure, XRecordInterceptData *record)
 static void *read_events(void *unused)
 {
     (void)unused;
-    XRecordEnableContext(data_display, context, on_record, NULL);
+    if (!XRecordEnableContext(data_display, context, on_record, NULL))
+        sem_post(&enabled); /* never enabled, so no start of data will come */
     return NULL;
 }
 
@@ -114,8 +119,13 @@ static int start_recording(void)
         context = XRecordCreateContext(control_display, 0, &clients, 1, &range, 1);
         XFree(range);
         XSync(control_display, False);
-        if (context && pthread_create(&reader, NULL, read_events, NULL) == 0)
+        sem_init(&enabled, 0, 0);
+        if (context && pthread_create(&reader, NULL, read_events, NULL) == 0) {
+            /* A disable sent before the thread has enabled the context would be lost, and the
+               thread would never end: so the start waits for it. */
+            sem_wait(&enabled);
             return reading = 1;
+        }
         if (context) XRecordFreeContext(control_display, context);
     }
     close_displays();

@@ -176,6 +176,7 @@ public class JobTests
 
         Item("Открыть").PerformClick();
         Pump(() => WindowOnScreen() && !tray.Visible);
+        // It must stay up once the window manager has had its say.
         Pump(() => false, 500);
         Assert.True(WindowOnScreen());
         Assert.False(tray.Visible);
