@@ -21,12 +21,12 @@ public sealed class MainForm : Form
     private const string SiteUrl = "https://author-site.example/vibe-mouse-and-keyboard-sound/index.html";
     private const string DonateUrl = "https://author-site.example/donate/index.html";
 
-    private readonly System.Windows.Forms.CheckBox _mouseCheckBox;
+    private readonly CheckBox _mouseCheckBox;
     private readonly TextBox _mouseSoundTextBox;
-    private readonly System.Windows.Forms.Button _mouseBrowseButton;
-    private readonly System.Windows.Forms.CheckBox _keyboardCheckBox;
+    private readonly Button _mouseBrowseButton;
+    private readonly CheckBox _keyboardCheckBox;
     private readonly TextBox _keyboardSoundTextBox;
-    private readonly System.Windows.Forms.Button _keyboardBrowseButton;
+    private readonly Button _keyboardBrowseButton;
     private readonly TrackBar _volumeTrackBar;
     private readonly Label _volumeValueLabel;
     private readonly Label _hintLabel;
@@ -63,7 +63,7 @@ public sealed class MainForm : Form
         _settings = SettingsStore.Load(_defaultMousePath, _defaultKeyboardPath);
         _soundEngine = new WavSoundEngine();
 
-        _mouseCheckBox = new System.Windows.Forms.CheckBox
+        _mouseCheckBox = new CheckBox
         {
             AutoSize = true,
             Text = "Озвучивать мышь",
@@ -85,14 +85,14 @@ public sealed class MainForm : Form
             Text = _settings.MouseSoundPath
         };
 
-        _mouseBrowseButton = new System.Windows.Forms.Button
+        _mouseBrowseButton = new Button
         {
             Text = "Обзор...",
             Location = new Point(598, 76),
             Size = new Size(78, 31)
         };
 
-        _keyboardCheckBox = new System.Windows.Forms.CheckBox
+        _keyboardCheckBox = new CheckBox
         {
             AutoSize = true,
             Text = "Озвучивать клавиатуру",
@@ -114,7 +114,7 @@ public sealed class MainForm : Form
             Text = _settings.KeyboardSoundPath
         };
 
-        _keyboardBrowseButton = new System.Windows.Forms.Button
+        _keyboardBrowseButton = new Button
         {
             Text = "Обзор...",
             Location = new Point(598, 181),
@@ -392,9 +392,9 @@ public sealed class MainForm : Form
         };
     }
 
-    private static System.Windows.Forms.Button CreateDialogButton(Form dialog)
+    private static Button CreateDialogButton(Form dialog)
     {
-        var button = new System.Windows.Forms.Button
+        var button = new Button
         {
             Text = "ОК",
             Size = new Size(100, 32),
