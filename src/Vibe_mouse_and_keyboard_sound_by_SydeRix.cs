@@ -318,7 +318,7 @@ public sealed class MainForm : Form
 
         var versionLabel = new Label
         {
-            Text = "Версия 1.0",
+            Text = "Версия " + ProductVersion,
             Font = new Font("Segoe UI", 10F, FontStyle.Regular),
             ForeColor = Color.FromArgb(80, 80, 80),
             Location = new Point(86, 56),
