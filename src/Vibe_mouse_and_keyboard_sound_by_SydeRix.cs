@@ -257,10 +257,10 @@ public sealed class MainForm : Form
         var donateLabel = CreateStatusLink("Поддержать автора", "Открыть страницу поддержки автора");
         var separator = new ToolStripStatusLabel("|");
 
-        separator.Visible = true;
+        separator.Visible = !NoLink;
         aboutLabel.LinkColor = Color.DarkOrange;
         donateLabel.LinkColor = Color.Green;
-        donateLabel.Visible = true;
+        donateLabel.Visible = !NoLink;
 
         aboutLabel.Click += (_, _) => ShowAboutDialog();
         siteLabel.Click += (_, _) => OpenUrl(SiteUrl);
