@@ -21,11 +21,7 @@ public static class SettingsStore
         {
             var settings = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath));
             if (settings is not null)
-            {
-                // The track bar throws on a value outside 0..100, so an edited file cannot stop the start.
-                settings.Volume = Math.Max(0, Math.Min(100, settings.Volume));
                 return settings;
-            }
         }
         catch (Exception)
         {

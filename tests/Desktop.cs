@@ -144,7 +144,7 @@ internal static class Desktop
     public static int Peak(short[] samples) => samples.Max(s => Math.Abs((int)s));
 
     /// <summary>Writes a WAV file of 100 frames, every sample at half of full scale.</summary>
-    public static string WriteWav(string name, ushort format, ushort bits, ushort channels = 1, bool extensible = false, string riff = "RIFF")
+    public static string WriteWav(string name, ushort format, ushort bits, ushort channels = 1, bool extensible = false)
     {
         int frameBytes = bits / 8 * channels;
         byte[] sample = (format, bits) switch
@@ -156,7 +156,7 @@ internal static class Desktop
         };
         string path = Path.Combine(Home, name);
         using var writer = new BinaryWriter(File.Create(path));
-        writer.Write(riff.ToCharArray());
+        writer.Write("RIFF".ToCharArray());
         writer.Write(0);
         writer.Write("WAVEfmt ".ToCharArray());
         writer.Write(extensible ? 40 : 16);
